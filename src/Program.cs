@@ -61,6 +61,9 @@ internal class Program {
         int wait = Math.Max(0, 67 - (int)frameTimer.ElapsedMilliseconds);
         if (wait > 0) System.Threading.Thread.Sleep(wait);
        }
+       // Frames that the decoder still holds count too.
+       decoder.Drain();
+       for (byte[] image; (image = decoder.Decode(null)) != null; decodedCount++) if (image.Length != frame.Length) throw new IOException("Decoded size mismatch");
        encodeMs.Sort(); process.Refresh(); var endCpu = process.TotalProcessorTime;
        // Process CPU time over wall time, spread across all cores. For example, 400 ms of CPU over
        // 2000 ms on 4 cores gives 5%. Math.Max stops a division by zero.

@@ -50,8 +50,11 @@ public class ProbeTests {
   byte[] frame = new byte[640 * 360 * 3 / 2];
   new Random(1).NextBytes(frame);
   using (var encoder = WindowsH264Encoder.Create(640, 360, 15, 2000000))
-  using (var decoder = new WindowsH264Decoder(640, 360))
-   Assert.Equal(frame, decoder.Decode(encoder.Encode(frame)));
+  using (var decoder = new WindowsH264Decoder(640, 360)) {
+   decoder.Decode(encoder.Encode(frame));
+   decoder.Drain();
+   Assert.Equal(frame, decoder.Decode(null));
+  }
  }
 
  private static int RunProbe(out string[] printed, out string[] reported) {

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace MediaFoundation.Transform {
  [Flags] public enum MFT_EnumFlag { SyncMFT = 0x1, SortAndFilter = 0x40 }
- public enum MFTMessageType { NotifyBeginStreaming = 0x10000000, NotifyEndStreaming = 0x10000001, NotifyStartOfStream = 0x10000003 }
+ public enum MFTMessageType { CommandDrain = 0x00000001, NotifyBeginStreaming = 0x10000000, NotifyEndStreaming = 0x10000001, NotifyStartOfStream = 0x10000003 }
  [Flags] public enum MFTProcessOutputFlags { None = 0 }
  [Flags] public enum ProcessOutputStatus { None = 0 }
 

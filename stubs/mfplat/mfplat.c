@@ -1,7 +1,8 @@
 /* Stand-in for Windows Media Foundation (mfplat.dll and its H.264 transforms), built as libmfplat.so.
    Native COM objects: a table of QueryInterface, AddRef, Release, then the methods in the order that
    stubs/MediaFoundation declares them. No H.264 is made: the 'encoder' outputs the NV12 frame it is
-   given; the 'decoder' outputs it at the coded size, rounded up to 16 as Windows pads 1080 to 1088. */
+   given; the 'decoder' holds one frame back until the next or a drain, then outputs it at the coded
+   size, rounded up to 16 as Windows pads 1080 to 1088. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -86,7 +87,7 @@ static void destroy_sample(Object *o) { Sample *s = (Sample *)o; if (s->buffer) 
 static void *sample_table[] = { query, add_ref, release, SetSampleTime, SetSampleDuration, ConvertToContiguousBuffer, AddBuffer };
 
 /* The two transforms (IMFTransform): sizes come from the frame sizes of the types set on them. */
-typedef struct { Object o; int decoder; Attributes *attributes; Sample *held; uint32_t in_width, in_height, out_width, out_height; } Transform;
+typedef struct { Object o; int decoder, draining; Attributes *attributes; Sample *held[2]; uint32_t in_width, in_height, out_width, out_height; } Transform;
 static uint32_t pad16(uint32_t value) { return (value + 15) & ~15u; }
 static HRESULT GetOutputStreamInfo(Transform *t, uint32_t id, uint32_t info[3]) {
  if (!t->out_width) return MF_E_TRANSFORM_TYPE_NOT_SET;
@@ -119,30 +120,30 @@ static HRESULT SetOutputType(Transform *t, uint32_t id, Attributes *type, uint32
  if (!hr) { t->out_width = width; t->out_height = height; }
  return hr;
 }
-static HRESULT ProcessMessage(Transform *t, uint32_t message, uintptr_t param) { return S_OK; }
+static HRESULT ProcessMessage(Transform *t, uint32_t message, uintptr_t param) { if (message == 1) t->draining = 1; return S_OK; }
 static HRESULT ProcessInput(Transform *t, uint32_t id, Sample *s, uint32_t flags) {
  if (!t->in_width || !t->out_width) return MF_E_TRANSFORM_TYPE_NOT_SET;
- if (t->held) return MF_E_NOTACCEPTING;
+ if (t->held[t->decoder]) return MF_E_NOTACCEPTING;
  if (!s->buffer || s->buffer->length != t->in_width * t->in_height * 3 / 2) return E_INVALIDARG;
- add_ref(&s->o); t->held = s; return S_OK;
+ add_ref(&s->o); t->held[t->held[0] != NULL] = s; t->draining = 0; return S_OK;
 }
 typedef struct { uint32_t stream; Sample *sample; uint32_t status; void *events; } OutputBuffer;
 /* Copies the held NV12 frame into the output sample, each luma and chroma row at the output width. */
 static HRESULT ProcessOutput(Transform *t, uint32_t flags, uint32_t count, OutputBuffer *outputs, uint32_t *status) {
  *status = 0;
- if (!t->held) return MF_E_TRANSFORM_NEED_MORE_INPUT;
+ if (!t->held[0] || (t->decoder && !t->held[1] && !t->draining)) return MF_E_TRANSFORM_NEED_MORE_INPUT;
  Buffer *out = outputs[0].sample ? outputs[0].sample->buffer : NULL;
  uint32_t w = t->in_width, h = t->in_height, cw = t->out_width, ch = t->out_height, length = cw * ch * 3 / 2;
  if (!out || out->max < length) return MF_E_BUFFERTOOSMALL;
- const uint8_t *in = t->held->buffer->data;
+ const uint8_t *in = t->held[0]->buffer->data;
  memset(out->data, 0, length);
  for (uint32_t y = 0; y < h; y++) memcpy(out->data + y * cw, in + y * w, w);
  for (uint32_t y = 0; y < h / 2; y++) memcpy(out->data + cw * ch + y * cw, in + w * h + y * w, w);
  out->length = length;
- outputs[0].sample->time = t->held->time; outputs[0].sample->duration = t->held->duration;
- release(&t->held->o); t->held = NULL; return S_OK;
+ outputs[0].sample->time = t->held[0]->time; outputs[0].sample->duration = t->held[0]->duration;
+ release(&t->held[0]->o); t->held[0] = t->held[1]; t->held[1] = NULL; return S_OK;
 }
-static void destroy_transform(Object *o) { Transform *t = (Transform *)o; release(&t->attributes->o); if (t->held) release(&t->held->o); free(t); }
+static void destroy_transform(Object *o) { Transform *t = (Transform *)o; release(&t->attributes->o); for (int i = 0; i < 2; i++) if (t->held[i]) release(&t->held[i]->o); free(t); }
 static void *transform_table[] = { query, add_ref, release, GetOutputStreamInfo, GetAttributes, GetOutputAvailableType, SetInputType, SetOutputType, ProcessMessage, ProcessInput, ProcessOutput };
 
 /* Activation object (IMFActivate) of one transform. */

@@ -73,18 +73,21 @@ namespace QuickSupport.Streaming {
    throw new IOException("H.264 NV12 해독 형식 없음");
   }
   internal byte[] Decode(byte[] encoded) {
-   IMFSample input; Check(MFExtern.MFCreateSample(out input));
-   IMFMediaBuffer buffer; Check(MFExtern.MFCreateMemoryBuffer(encoded.Length, out buffer));
-   IntPtr destination; int max, length;
-   try {
-    Check(buffer.Lock(out destination, out max, out length));
-    try { Marshal.Copy(encoded, 0, destination, encoded.Length); } finally { buffer.Unlock(); }
-    Check(buffer.SetCurrentLength(encoded.Length)); Check(input.AddBuffer(buffer));
-    // Timestamps advance a fixed 50 ms in 100 ns units, which is independent of the probe's real
-    // frame pacing.
-    Check(input.SetSampleTime(time)); Check(input.SetSampleDuration(500000)); time += 500000;
-    Check(transform.ProcessInput(0, input, 0));
-   } finally { Marshal.ReleaseComObject(buffer); Marshal.ReleaseComObject(input); }
+   IMFMediaBuffer buffer; IntPtr destination; int max, length;
+   // A null packet sends no input, to take out a held frame after Drain.
+   if (encoded != null) {
+    IMFSample input; Check(MFExtern.MFCreateSample(out input));
+    Check(MFExtern.MFCreateMemoryBuffer(encoded.Length, out buffer));
+    try {
+     Check(buffer.Lock(out destination, out max, out length));
+     try { Marshal.Copy(encoded, 0, destination, encoded.Length); } finally { buffer.Unlock(); }
+     Check(buffer.SetCurrentLength(encoded.Length)); Check(input.AddBuffer(buffer));
+     // Timestamps advance a fixed 50 ms in 100 ns units, which is independent of the probe's real
+     // frame pacing.
+     Check(input.SetSampleTime(time)); Check(input.SetSampleDuration(500000)); time += 500000;
+     Check(transform.ProcessInput(0, input, 0));
+    } finally { Marshal.ReleaseComObject(buffer); Marshal.ReleaseComObject(input); }
+   }
    // Two attempts allow one stream change (renegotiating NV12 and a new coded size) before output
    // is retried.
    for (int attempts = 0; attempts < 2; attempts++) {
@@ -124,6 +127,8 @@ namespace QuickSupport.Streaming {
    }
    throw new IOException("H.264 해독 형식 확인 실패");
   }
+  // Decode(null) then takes out the frames that the decoder held back.
+  internal void Drain() { Check(transform.ProcessMessage(MFTMessageType.CommandDrain, IntPtr.Zero)); }
   /// <summary>
   /// NotifyEndStreaming is sent before release, and MFShutdown pairs with the MFStartup call made
   /// in the constructor.
