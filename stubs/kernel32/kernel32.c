@@ -1,5 +1,6 @@
 /* Stand-in for the two kernel32.dll functions that LegacyWorkloadGuard reads, built as
-   libkernel32.so (Win7VideoProbe.exe.config beside it sends kernel32.dll there): GetSystemTimes from /proc/stat and GlobalMemoryStatusEx from /proc/meminfo. */
+   libkernel32.so (Win7VideoProbe.exe.config beside it sends kernel32.dll there):
+   GetSystemTimes from /proc/stat and GlobalMemoryStatusEx from /proc/meminfo. */
 #include <stdint.h>
 #include <stdio.h>
 #include <unistd.h>
