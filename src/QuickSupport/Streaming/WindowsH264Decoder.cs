@@ -106,12 +106,12 @@ namespace QuickSupport.Streaming {
      Check(result); pending = 0;
      Check(output.ConvertToContiguousBuffer(out buffer));
      try {
-      IntPtr source; int capacity; Check(buffer.Lock(out source, out length, out capacity));
+      IntPtr source; Check(buffer.Lock(out source, out max, out length));
       try {
        // The copy below assumes tightly packed NV12 with stride equal to codedWidth, so any other
        // length is rejected.
-       if (capacity != codedWidth * codedHeight * 3 / 2) throw new IOException("H.264 해독 화면 길이 오류");
-       byte[] coded = new byte[capacity]; Marshal.Copy(source, coded, 0, capacity);
+       if (length != codedWidth * codedHeight * 3 / 2) throw new IOException("H.264 해독 화면 길이 오류");
+       byte[] coded = new byte[length]; Marshal.Copy(source, coded, 0, length);
        byte[] image = new byte[width * height * 3 / 2];
        for (int y = 0; y < height; y++) Buffer.BlockCopy(coded, y * codedWidth, image, y * width, width);
        // The UV plane starts after the full coded luma plane and has half the rows. Each row is
