@@ -26,7 +26,7 @@ internal class Program {
      }
      var encoder = WindowsH264Encoder.Create(size.Item1, size.Item2, 15, 2000000);
      try {
-      var decoder = new QuickSupport.Streaming.WindowsH264Decoder(size.Item1, size.Item2);
+      var decoder = new WindowsH264Decoder(size.Item1, size.Item2);
       try {
        var frame = new byte[size.Item1 * size.Item2 * 3 / 2];
        // Only the chroma half is set to 128 (neutral) once. Luma is rewritten for every frame

@@ -93,7 +93,7 @@ namespace QuickSupport.Streaming {
    for (int attempts = 0; attempts < 2; attempts++) {
     MFTOutputStreamInfo info; Check(transform.GetOutputStreamInfo(0, out info));
     IMFSample output; Check(MFExtern.MFCreateSample(out output));
-    Check(MFExtern.MFCreateMemoryBuffer(Math.Max((int)info.cbSize, codedWidth * codedHeight * 3 / 2), out buffer));
+    Check(MFExtern.MFCreateMemoryBuffer(Math.Max(info.cbSize, codedWidth * codedHeight * 3 / 2), out buffer));
     try { Check(output.AddBuffer(buffer)); } finally { Marshal.ReleaseComObject(buffer); }
     IntPtr outputPointer = Marshal.GetIUnknownForObject(output);
     MFTOutputDataBuffer[] outputs = { new MFTOutputDataBuffer { dwStreamID = 0, pSample = outputPointer } };
