@@ -53,8 +53,8 @@ internal class Program {
         totalBytes += encodedPacket.Length;
         // Passes each packet through H264Packet's own serialization so that the framing round trip
         // is tested too, not only the codec.
-        var decoded = H264Packet.Read(new H264Packet { Width = size.Item1, Height = size.Item2, Sequence = index + 1, Data = encodedPacket }.Write());
-        var image = decoder.Decode(decoded.Data);
+        var packet = H264Packet.Read(new H264Packet { Width = size.Item1, Height = size.Item2, Sequence = index + 1, Data = encodedPacket }.Write());
+        var image = decoder.Decode(packet.Data);
         if (image != null) { if (image.Length != frame.Length) throw new IOException("Decoded size mismatch"); decodedCount++; }
         // Pads each frame to about 67 ms, roughly 15 fps to match the encoder rate. A frame that
         // already took longer gets no sleep, never a negative one.
